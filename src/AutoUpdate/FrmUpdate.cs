@@ -16,8 +16,7 @@ namespace AutoUpdate
         private bool m_BlUpdateSucceed = false;
         /// <summary>
         /// Static, so the value carries over to any later FrmUpdate in the same process; Load
-        /// increments it rather than setting it to 1, and a second wizard would start past step
-        /// one.
+        /// sets it to 1, so every wizard starts at step one.
         /// </summary>
         private static int mStep;
         /// <summary>
@@ -184,7 +183,7 @@ namespace AutoUpdate
         private void FrmUpdate_Load(object sender, EventArgs e)
         {
             this.mUpdateUtility.Application = Application.StartupPath;
-            mStep++;
+            mStep = 1;
             this.DoStepOne();
         }
 
@@ -426,10 +425,9 @@ namespace AutoUpdate
             this.btnNext.Enabled = true;
             // Setting mStep to 3 makes the next Finish click go through step four.
             mStep = 3;
-            // Toggling assumes the progress panel is showing; a failure raised while the other
-            // panel is visible would swap them the wrong way round.
-            this.panel1.Visible = !this.panel1.Visible;
-            this.panel2.Visible = !this.panel2.Visible;
+            // Shows the text panel, which carries the failure text, whichever panel was showing.
+            this.panel1.Visible = true;
+            this.panel2.Visible = false;
             System.Text.StringBuilder builder = new System.Text.StringBuilder();
             builder.Append("更新失败!原因如下:\r\n");
             builder.Append("    " + Error.ToString() + "\r\n");

@@ -362,7 +362,11 @@ namespace AutoUpdate
             }
             finally
             {
-                OnTotalDownloadCompeleted(ex);
+                //线程被中止(取消更新或程序退出)不是更新失败
+                if (!(ex is ThreadAbortException))
+                {
+                    OnTotalDownloadCompeleted(ex);
+                }
             }
         }
         /// <summary>
