@@ -17,7 +17,6 @@ namespace AutoUpdate.Tests
     sealed class UpdateServer : IDisposable
     {
         private readonly HttpListener mListener = new HttpListener();
-        private readonly ManualResetEvent mStopped = new ManualResetEvent(false);
 
         public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
         public readonly ConcurrentDictionary<string, int> Requests = new ConcurrentDictionary<string, int>();
@@ -62,7 +61,7 @@ namespace AutoUpdate.Tests
                 {
                     return;
                 }
-                ThreadPool.QueueUserWorkItem(delegate { Answer(context); });
+                Answer(context);
             }
         }
 
@@ -72,7 +71,7 @@ namespace AutoUpdate.Tests
             Requests.AddOrUpdate(name, 1, (key, count) => count + 1);
             if (Held.Contains(name))
             {
-                mStopped.WaitOne();
+                return;
             }
             byte[] body;
             if (Files.TryGetValue(name, out body))
@@ -89,7 +88,6 @@ namespace AutoUpdate.Tests
 
         public void Dispose()
         {
-            mStopped.Set();
             mListener.Close();
         }
     }

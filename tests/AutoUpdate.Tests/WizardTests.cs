@@ -59,7 +59,9 @@ namespace AutoUpdate.Tests
             ProgramFolder.Find<Button>(wizard, "btnNext").PerformClick();
             ProgramFolder.Find<Button>(wizard, "btnNext").PerformClick();
             ProgramFolder.WaitFor(() => ProgramFolder.Find<Label>(wizard, "labChildDownState").Text == "正在下载 更新包");
+            // The worker waits for the download to end.
             Thread worker = (Thread)typeof(FrmUpdate).GetField("thread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(wizard);
+            ProgramFolder.WaitFor(() => (worker.ThreadState & ThreadState.WaitSleepJoin) != 0);
             Assert.True(File.Exists("ServerSet.xml"));
 
             ProgramFolder.Find<Button>(wizard, "btnCancle").PerformClick();
