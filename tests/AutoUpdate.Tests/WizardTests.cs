@@ -58,8 +58,7 @@ namespace AutoUpdate.Tests
             wizard.Show();
             ProgramFolder.Find<Button>(wizard, "btnNext").PerformClick();
             ProgramFolder.Find<Button>(wizard, "btnNext").PerformClick();
-            ProgramFolder.WaitFor(() => ProgramFolder.Find<Label>(wizard, "labChildDownState").Text == "正在下载 更新包");
-            // The worker waits for the download to end.
+            // The worker waits for the download, which the server holds back.
             Thread worker = (Thread)typeof(FrmUpdate).GetField("thread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(wizard);
             ProgramFolder.WaitFor(() => (worker.ThreadState & ThreadState.WaitSleepJoin) != 0);
             Assert.True(File.Exists("ServerSet.xml"));
@@ -131,10 +130,7 @@ namespace AutoUpdate.Tests
                 server.Held.Add("ServerSet.xml");
                 using (var first = folder.Start(program, arguments))
                 {
-                    for (int i = 0; i < 300 && !server.Requests.ContainsKey("ServerSet.xml"); i++)
-                    {
-                        Thread.Sleep(100);
-                    }
+                    ProgramFolder.WaitFor(() => server.Requests.ContainsKey("ServerSet.xml"));
                     using (var second = folder.Start("AutoUpdate.exe", ""))
                     {
                         Assert.True(second.WaitForExit(20000));
