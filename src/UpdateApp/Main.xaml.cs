@@ -61,7 +61,7 @@ namespace UpdateApp
             {
                 WebClient client = new WebClient();
                 string val = client.DownloadString("http://"+ domain + "/version/version.php?id=" + idApp);
-                if (val.CompareTo(version) > 0)
+                if (new Version(val).CompareTo(new Version(version)) > 0)
                 {
                     lbRezultat.Content = "Your current program version is old. Please update to " + val + " version.";
                     if (autoInstall == "true")
@@ -120,7 +120,7 @@ namespace UpdateApp
         private void WebClientDownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
             timer.Stop();
-            if (isCancel)
+            if (isCancel || e.Error != null)
             {
                 this.Topmost = false;
 
