@@ -66,6 +66,18 @@ namespace AutoUpdate {
         }
         //下载事件[完成事件]触发
         private void fileDown_OnDownloadCompleted(Boolean IsSuccessd, Exception Error, FileDownLoad CurrentFile) {
+            //下载在后台线程完成,转到界面线程处理
+            if (InvokeRequired) {
+                BeginInvoke(new FileDownLoad.DownloadCompleteEventHandler(fileDown_OnDownloadCompleted), IsSuccessd, Error, CurrentFile);
+                return;
+            }
+            //配置文件下载失败则不检查更新
+            if (!IsSuccessd) {
+                MessageBox.Show("获取最新配置文件失败,无法检查更新!", "操作失败", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                File.Delete(Application.StartupPath + @"\ServerSet.xml");
+                CloseWithoutUpdate();
+                return;
+            }
             try {
                  lblInfo.Text = strState;
                 //对比更新配置文件内容
@@ -89,10 +101,22 @@ namespace AutoUpdate {
                 sw.WriteLine(e.Source);
                 sw.Close();
                 sw.Dispose();
+                Close();
             }
+        }
+        //不检查更新:交出不含下载文件的清单,关闭窗体后启动主程序
+        private void CloseWithoutUpdate() {
+            if (OnCheckUpdateInfoCompleted != null) {
+                OnCheckUpdateInfoCompleted(UpdateFiles);
+            }
+            Close();
         }
         //下载事件[开始事件]触发
         private void fileDown_OnDownloadStrat(FileDownLoad CurrentFile) {
+            if (InvokeRequired) {
+                BeginInvoke(new FileDownLoad.DownloadStratEventHandle(fileDown_OnDownloadStrat), CurrentFile);
+                return;
+            }
             strState = "SOP 检查更新中...";
             lblInfo.Text = strState;
         }
@@ -114,7 +138,7 @@ namespace AutoUpdate {
             progrThread = new Thread(new ThreadStart(delegate {
                 for (int i = 1; true; i++) {
                     if (i > 99) i = 1;
-                    progressBarControl1.EditValue = i;
+                    progressBarControl1.Invoke(new MethodInvoker(delegate { progressBarControl1.EditValue = i; }));
                     Thread.Sleep(80);
                 }
             }));
@@ -130,15 +154,17 @@ namespace AutoUpdate {
             try {
                 mClientSet = new XmlDocument();
                 //本地配置文件不存在,则提示生成配置文件
-                if (!File.Exists("AutoUpdateSetting.xml")) {
+                if (!File.Exists(Application.StartupPath + @"\AutoUpdateSetting.xml")) {
                     MessageBox.Show("无法找到本地配置文件!", "系统错误!", MessageBoxButtons.OK,
                         MessageBoxIcon.Error);
-                    Close();
+                    BeginInvoke(new MethodInvoker(Close));
                     return;
                 }
                 mClientSet.Load(Application.StartupPath + @"\AutoUpdateSetting.xml");
                 //配置文件文档[本地]
                 localSet = mClientSet.SelectSingleNode("configuration");
+                //不检查更新时启动的主程序
+                UpdateFiles.Application = localSet.ChildNodes[8].Attributes["Value"].Value;
                 //更新地址
                 String AutoUpdateUrl = localSet.ChildNodes[4].Attributes["Value"].InnerText;
                 //如果允许读取更新配置文件[对比版本]
@@ -160,9 +186,12 @@ namespace AutoUpdate {
 
                     } catch {
                         MessageBox.Show("获取最新配置文件失败,无法检查更新!", "操作失败", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                        File.Delete("ServerSet.xml");
+                        File.Delete(Application.StartupPath + @"\ServerSet.xml");
+                        BeginInvoke(new MethodInvoker(CloseWithoutUpdate));
                     }
 
+                } else {
+                    BeginInvoke(new MethodInvoker(CloseWithoutUpdate));
                 }
             } catch (Exception e) {
                 MessageBox.Show("配置文件出错,查看AutoUpdate.txt获得详细信息!", "操作失败", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -173,6 +202,7 @@ namespace AutoUpdate {
                 sw.WriteLine(e.Source);
                 sw.Close();
                 sw.Dispose();
+                BeginInvoke(new MethodInvoker(Close));
             }
         }
         //获取更新列表

@@ -49,8 +49,8 @@ namespace AutoUpdate
             this.InitializeComponent();
             this.mUpdateUtility = new UpdateUtility();
             this.Visible = false;
-            // Turned off process-wide because the UpdateUtility events fire on the worker thread
-            // and write straight to labels, the progress bar and the text box.
+            // Turned off process-wide; the UpdateUtility events fire on worker threads, and each
+            // handler below passes itself to the UI thread before it touches a control.
             Control.CheckForIllegalCrossThreadCalls = false;
             this.mUpdateUtility.UpdateList = UpdateFiles;
         }
@@ -348,6 +348,11 @@ namespace AutoUpdate
 
         private void mUpdateUtility_OnSingleDownloadCompleted(bool IsSingleSuccessd, Exception Error)
         {
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new UpdateUtility.SingleDownloadCompleted(this.mUpdateUtility_OnSingleDownloadCompleted), IsSingleSuccessd, Error);
+                return;
+            }
             if (IsSingleSuccessd)
             {
                 this.labMainState.Text = "已下载" + this.iNowDownNumber + "个文件,共" + this.mUpdateUtility.FileNumber + "个...";
@@ -369,12 +374,22 @@ namespace AutoUpdate
 
         private void mUpdateUtility_OnSingleDownloadStrat(FileDownLoad CurrentFile)
         {
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new UpdateUtility.SingleDownloadStrat(this.mUpdateUtility_OnSingleDownloadStrat), CurrentFile);
+                return;
+            }
             this.iNowDownNumber++;
             this.labChildDownState.Text = "正在下载 " + CurrentFile.FileInfo.FileName;
         }
 
         private void mUpdateUtility_OnSinglePrograssChanges(int value)
         {
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new UpdateUtility.SingleProgressChanges(this.mUpdateUtility_OnSinglePrograssChanges), value);
+                return;
+            }
             // ProgressBar throws if value falls outside its Minimum and Maximum, which stay at the
             // default 0 to 100 here.
             this.prcsChild.Value = value;
@@ -382,6 +397,11 @@ namespace AutoUpdate
 
         private void mUpdateUtility_OnTotalDownloadCompeleted(Exception e)
         {
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new UpdateUtility.TotalDownloadCompleted(this.mUpdateUtility_OnTotalDownloadCompeleted), e);
+                return;
+            }
             try
             {
                 if (e != null)
@@ -390,8 +410,9 @@ namespace AutoUpdate
                 }
                 else
                 {
-                    // UpdateSuccessd runs on the worker thread, so file copy, version record
-                    // update and temp cleanup all happen before the Finish button is enabled.
+                    // UpdateSuccessd runs on the UI thread, so file copy, version record update
+                    // and temp cleanup all happen before the Finish button is enabled, and Cancel
+                    // cannot stop them halfway.
                     this.UpdateSuccessd();
                 }
             }
@@ -407,11 +428,21 @@ namespace AutoUpdate
 
         private void mUpdateUtility_OnUnZipCompleted(int mZipFileCount, int mNowZipFileNumber, FileZip CurrentFile)
         {
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new UpdateUtility.SingleUnZipEventHandler(this.mUpdateUtility_OnUnZipCompleted), mZipFileCount, mNowZipFileNumber, CurrentFile);
+                return;
+            }
             this.labUnZipState.Text = "已解压" + mNowZipFileNumber + "个文件,共" + mZipFileCount + "个...";
         }
 
         private void mUpdateUtility_OnUnZipStrat(int mZipFileCount, int mNowZipFileNumber, FileZip CurrentFile)
         {
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new UpdateUtility.SingleUnZipEventHandler(this.mUpdateUtility_OnUnZipStrat), mZipFileCount, mNowZipFileNumber, CurrentFile);
+                return;
+            }
             this.labUnZipState.Text = "正在解压第" + mNowZipFileNumber + "个文件,共" + mZipFileCount + "个...";
         }
 
@@ -448,6 +479,7 @@ namespace AutoUpdate
             this.labMainState.Text = "正在删除临时文件...";
             this.mUpdateUtility.DoUpdateXml();
             this.mUpdateUtility.DoDeleteTemp();
+            this.m_BlUpdateSucceed = true;
             this.btnNext.Enabled = true;
             // Swaps back to the text panel that held the release notes.
             this.panel1.Visible = !this.panel1.Visible;

@@ -49,5 +49,44 @@ namespace AutoUpdate.Tests
                 Assert.False(File.Exists(folder["ServerSet.xml"]));
             }
         }
+
+        [Fact]
+        public void WithTheCheckOffTheApplicationStartsWithoutAskingTheServer()
+        {
+            using (UpdateServer server = new UpdateServer())
+            using (ProgramFolder folder = new ProgramFolder(server))
+            {
+                folder.Settings = folder.Settings.Replace("<CheckUpdate Value=\"1\"", "<CheckUpdate Value=\"0\"");
+                using (var program = folder.Start("AutoUpdate.exe", ""))
+                {
+                    Assert.Contains("MainApp started", ProgramFolder.Output(program));
+                }
+                Assert.Empty(server.Requests);
+            }
+        }
+
+        [Fact]
+        public void WithoutTheServerSettingsTheCheckSaysSoAndHandsOnTheLocalApplication()
+        {
+            using (UpdateServer server = new UpdateServer())
+            using (ProgramFolder folder = new ProgramFolder(server))
+            {
+                folder.Settings = folder.Settings.Replace("ServerSet.xml", "Missing.xml");
+                folder.Run(MissingServerSettingsInProgram);
+            }
+        }
+
+        static void MissingServerSettingsInProgram()
+        {
+            // The check answers with a message box.
+            System.Windows.Forms.Timer answer = ProgramFolder.Answer("操作失败");
+            FileUpdateInfo list = ProgramFolder.Check();
+            Assert.False(answer.Enabled);
+            // Not the message of a server list that could not be read, which writes AutoUpdate.txt.
+            Assert.False(File.Exists("AutoUpdate.txt"));
+            Assert.Empty(list.ListDownLoadFiles);
+            Assert.Equal("MainApp.exe", list.Application);
+            Assert.False(File.Exists("ServerSet.xml"));
+        }
     }
 }

@@ -107,9 +107,33 @@ namespace AutoUpdate.Tests
         {
             FileUpdateInfo list = null;
             FrmCheckUpdateInfo check = new FrmCheckUpdateInfo();
+            // The forms turn the cross-thread check off: on again, a control touched off the UI
+            // thread throws.
+            Control.CheckForIllegalCrossThreadCalls = true;
             check.OnCheckUpdateInfoCompleted += delegate(FileUpdateInfo files) { list = files; };
             Application.Run(check);
             return list;
+        }
+
+        /// <summary>
+        /// Closes the next message box with this title as a person would; the timer stops then.
+        /// </summary>
+        public static System.Windows.Forms.Timer Answer(string title)
+        {
+            System.Windows.Forms.Timer answer = new System.Windows.Forms.Timer { Interval = 100, Enabled = true };
+            answer.Tick += delegate
+            {
+                foreach (Form form in Application.OpenForms)
+                {
+                    if (form.Text == title)
+                    {
+                        form.Close();
+                        answer.Stop();
+                        return;
+                    }
+                }
+            };
+            return answer;
         }
 
         public static T Find<T>(Form form, string name) where T : Control

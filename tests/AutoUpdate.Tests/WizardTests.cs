@@ -71,7 +71,7 @@ namespace AutoUpdate.Tests
         }
 
         [Fact]
-        public void AFailedFinishShowsTheFailureText()
+        public void TheWizardInstallsTheUpdateAndAFailedFinishShowsTheFailureText()
         {
             using (UpdateServer server = new UpdateServer())
             using (ProgramFolder folder = new ProgramFolder(server))
@@ -84,26 +84,16 @@ namespace AutoUpdate.Tests
         static void FailedFinishInProgram()
         {
             FrmUpdate wizard = new FrmUpdate(ProgramFolder.Check());
+            Control.CheckForIllegalCrossThreadCalls = true;
             wizard.Show();
             Button next = ProgramFolder.Find<Button>(wizard, "btnNext");
             next.PerformClick();
             next.PerformClick();
             ProgramFolder.WaitFor(() => next.Enabled);
             Assert.True(File.Exists("Version.txt"));
-            // The step four that fails answers with a message box: close it as a person would.
-            System.Windows.Forms.Timer answer = new System.Windows.Forms.Timer { Interval = 100, Enabled = true };
-            answer.Tick += delegate
-            {
-                foreach (Form form in Application.OpenForms)
-                {
-                    if (form.Text == "更新失败")
-                    {
-                        form.Close();
-                        answer.Stop();
-                        return;
-                    }
-                }
-            };
+            Assert.True(wizard.BlUpdateSucceed);
+            // The step four that fails answers with a message box.
+            System.Windows.Forms.Timer answer = ProgramFolder.Answer("更新失败");
             next.PerformClick();
             Assert.False(answer.Enabled);
             Assert.True(ProgramFolder.Find<Panel>(wizard, "panel1").Visible);
