@@ -184,10 +184,9 @@ namespace AutoUpdate {
                         //下载配置文件
                         fileDown.DownLoadToTemp(AutoUpdateUrl, Application.StartupPath + @"\ServerSet.xml");
 
-                    } catch {
-                        MessageBox.Show("获取最新配置文件失败,无法检查更新!", "操作失败", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                        File.Delete(Application.StartupPath + @"\ServerSet.xml");
-                        BeginInvoke(new MethodInvoker(CloseWithoutUpdate));
+                    } catch (Exception e) {
+                        //下载未能开始,与下载失败一样处理
+                        fileDown_OnDownloadCompleted(false, e, null);
                     }
 
                 } else {
