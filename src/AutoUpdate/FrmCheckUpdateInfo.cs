@@ -128,12 +128,12 @@ namespace AutoUpdate {
             //停止进度动画线程
             progrThread.Abort();
             //退出动画
-            Win32.AnimateWindow(this.Handle, 500, 0xD0000);
+            Win32.AnimateWindow(this.Handle, 500, Win32.AW_HIDE | Win32.AW_SLIDE | Win32.AW_BLEND);
         }
 
         private void FrmCheckUpdateInfo_Load(object sender, EventArgs e) {
             //启动弹出动画
-            Win32.AnimateWindow(this.Handle, 500, 0x80000);
+            Win32.AnimateWindow(this.Handle, 500, Win32.AW_BLEND);
             //进度条动画
             progrThread = new Thread(new ThreadStart(delegate {
                 for (int i = 1; true; i++) {
