@@ -449,8 +449,8 @@ namespace AutoUpdate
         private void UpdateFailed(Exception Error)
         {
             MessageBox.Show("更新失败！", "更新失败", MessageBoxButtons.OK, MessageBoxIcon.Hand);
-            // Temp files are removed before the message is built, so a retry starts from a fresh
-            // download.
+            // ServerSet.xml is removed, so the next start checks the server again; downloaded
+            // packages stay, and those whose MD5 matches are not fetched again.
             this.mUpdateUtility.DoDeleteTemp();
             this.btnNext.Text = "完成";
             this.btnNext.Enabled = true;
